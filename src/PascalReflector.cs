@@ -50,7 +50,7 @@ namespace EvviNix
 		/// <summary>
 		/// Delegates become Pascal method-pointer types ("procedure(...) of object" or
 		/// "function(...): T of object") built from the Invoke signature. Returns false for
-		/// non-delegates, for types with properties, or when reflection fails, so the caller can
+		/// non-delegates, for types with own properties, or when reflection fails, so the caller can
 		/// try another emitter.
 		/// </summary>
 		protected override bool EmitDelegate(Type delegateType)
@@ -60,7 +60,7 @@ namespace EvviNix
 				return false;
 			try
 			{
-				if (delegateType.GetProperties(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Length > 0)
+				if (delegateType.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Length > 0)
 					return false;
 				invokeMethod = delegateType.GetMethod("Invoke", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			}
@@ -556,7 +556,6 @@ namespace EvviNix
 			}
 			tmp.Append(CheckIdentifier(methodName));
 			tmp.Append(GetMethodParameters(methodInfo));
-			GetMethodParameters(methodInfo);
 			if (methodKind == MethodKind.mkFunction || methodKind == MethodKind.mkOperator)
 			{
 				tmp.Append(": ");
