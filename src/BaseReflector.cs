@@ -162,46 +162,34 @@ namespace EvviNix
 
 		protected string GetMethodReturnTypeName(MethodBase methodInfo)
 		{
-			try
-			{
-				MethodInfo method = methodInfo as MethodInfo;
-				return ConvertType(method != null ? method.ReturnType : typeof(void));
-			}
-			catch (Exception e)
-			{
-				return RecoverTypeName(e);
-			}
+			MethodInfo method = methodInfo as MethodInfo;
+			return ReadTypeName(delegate { return method != null ? method.ReturnType : typeof(void); });
 		}
 
 		protected string GetPropertyTypeName(PropertyInfo propertyInfo)
 		{
-			try
-			{
-				return ConvertType(propertyInfo.PropertyType);
-			}
-			catch (Exception e)
-			{
-				return RecoverTypeName(e);
-			}
+			return ReadTypeName(delegate { return propertyInfo.PropertyType; });
 		}
 
 		protected string GetEventHandlerTypeName(EventInfo eventInfo)
 		{
-			try
-			{
-				return ConvertType(eventInfo.EventHandlerType);
-			}
-			catch (Exception e)
-			{
-				return RecoverTypeName(e);
-			}
+			return ReadTypeName(delegate { return eventInfo.EventHandlerType; });
 		}
 
 		protected string GetFieldTypeName(FieldInfo fieldInfo)
 		{
+			return ReadTypeName(delegate { return fieldInfo.FieldType; });
+		}
+
+		/// <summary>
+		/// ConvertType of the type that readType gives; reading a member's type throws where it
+		/// lives in an assembly that can't be loaded.
+		/// </summary>
+		private string ReadTypeName(Func<Type> readType)
+		{
 			try
 			{
-				return ConvertType(fieldInfo.FieldType);
+				return ConvertType(readType());
 			}
 			catch (Exception e)
 			{
