@@ -287,12 +287,12 @@ namespace EvviNix
 		}
 		
 		/// <summary>
-		/// Only classes and interfaces are emitted; returns false for anything else, though "type"
-		/// and the name may already have been written by then.
+		/// Only classes and interfaces are emitted; returns false for anything else, before "type"
+		/// and the name are written.
 		/// </summary>
 		protected override bool EmitClassifier(Type classifier)
 		{
-			if (!IsClassifierHandled(classifier))
+			if (!IsClassifierHandled(classifier) || (!classifier.IsClass && !classifier.IsInterface))
 				return false;
 			string classifierName = classifier.Name;
 			EmitTypeKeyword();
@@ -440,8 +440,9 @@ namespace EvviNix
 		protected override void BeforeEmitMembers()
 		{
 			// Each type starts as if a "var" section were open, so its first instance field writes
-			// no section header.
+			// no section header, and with no visibility section, so its first member writes one.
 			curFieldType = FieldType.fieldInstance;
+			curVisibility = Visibility.visDefault;
 		}
 		
 		protected override void AfterEmitAssembly()

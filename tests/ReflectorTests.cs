@@ -53,11 +53,13 @@ namespace EvviNix.Tests
 				"    procedure Resize(var size: Double; out changed: Boolean); overload;\r\n",
 				"    class operator op_Addition(a: Square; b: Square): Square; static;\r\n",
 				"    property Item[index: Integer]: Double read get_Item; default;\r\n",
+				"  Helper = class(&Object)\r\n  public\r\n    constructor Create(); overload;\r\n",
 				"\r\nimplementation\r\n\r\n",
 				"\r\nconstructor Square.Create(side: Double);\r\nbegin\r\nend;\r\n",
 				"class constructor Shape.Create();\r\nbegin\r\nend;\r\n",
 				"class operator Square.op_Addition(a: Square; b: Square): Square;\r\nbegin\r\nend;\r\n");
 			Assert.DoesNotContain("Shape.Area", unit);
+			Assert.DoesNotContain("Tint", unit);
 			Assert.EndsWith("\r\nend.\r\n", unit);
 		}
 

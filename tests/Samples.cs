@@ -2,6 +2,7 @@ namespace Samples
 {
 	public delegate void Notify();
 	public delegate int Measure(string text);
+	public enum Tint { Red }
 
 	public interface IShape
 	{
