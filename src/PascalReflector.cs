@@ -307,11 +307,8 @@ namespace EvviNix
 				if (classifier.IsAbstract)
 					output.Append(" abstract");
 			}
-			else if (classifier.IsInterface)
-				output.Append("interface");
 			else
-				// can't handle this type of classifier
-				return false;
+				output.Append("interface");
 			
 			StringBuilder descendentList = new StringBuilder();
 			try
