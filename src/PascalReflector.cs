@@ -310,16 +310,16 @@ namespace EvviNix
 			else
 				output.Append("interface");
 			
-			StringBuilder descendentList = new StringBuilder();
+			StringBuilder ancestorList = new StringBuilder();
 			try
 			{
 				// Nested type names contain '+', which is not valid in a Pascal identifier.
 				if (classifier.BaseType != null && classifier.IsClass)
-					descendentList.Append(CheckIdentifier(classifier.BaseType.Name.Replace('+', '_')));
+					ancestorList.Append(CheckIdentifier(classifier.BaseType.Name.Replace('+', '_')));
 			}
 			catch (Exception e)
 			{
-				descendentList.Append(RecoverTypeName(e));
+				ancestorList.Append(RecoverTypeName(e));
 			}
 			
 			try
@@ -327,13 +327,13 @@ namespace EvviNix
 				Type[] interfaceArray = classifier.GetInterfaces();
 				// Classes without a readable base still list System.Object first so interfaces
 				// follow a class ancestor.
-				if (classifier.IsClass && descendentList.Length == 0)
-					descendentList.Append("System.Object");
+				if (classifier.IsClass && ancestorList.Length == 0)
+					ancestorList.Append("System.Object");
 				for (int i = 0; i < interfaceArray.Length; i++)
 				{
-					if (descendentList.Length > 0)
-						descendentList.Append(", ");
-					descendentList.Append(CheckIdentifier(interfaceArray[i].Name));
+					if (ancestorList.Length > 0)
+						ancestorList.Append(", ");
+					ancestorList.Append(CheckIdentifier(interfaceArray[i].Name));
 				}
 			}
 			catch (Exception e)
@@ -344,10 +344,10 @@ namespace EvviNix
 				output.Append(" /* TODO : Check interface support */ ");
 			}
 			
-			if (descendentList.Length > 0)
+			if (ancestorList.Length > 0)
 			{
 				output.Append("(");
-				output.Append(descendentList.ToString());
+				output.Append(ancestorList.ToString());
 				output.Append(")");
 			}
 			output.Append("\r\n");
