@@ -103,15 +103,15 @@ namespace EvviNix
 			bool isStatic = false;
 			MethodInfo getMethod = null;
 			MethodInfo setMethod = null;
-			string className = propertyInfo.Name;
+			string interfacePrefix = propertyInfo.Name;
 			
 			// Keeps the qualifying prefix of an explicit interface implementation, including the
 			// trailing dot; e.g. "IFoo.Bar" gives "IFoo.", and "Bar" gives "".
-			int lastDotPos = className.LastIndexOf('.');
+			int lastDotPos = interfacePrefix.LastIndexOf('.');
 			if (lastDotPos >= 0)
-				className = className.Remove(lastDotPos + 1, className.Length - lastDotPos - 1);
+				interfacePrefix = interfacePrefix.Remove(lastDotPos + 1, interfacePrefix.Length - lastDotPos - 1);
 			else
-				className = "";
+				interfacePrefix = "";
 			
 			if (propertyInfo.CanRead)
 			{
@@ -119,13 +119,13 @@ namespace EvviNix
 				// Non-public accessors are not returned by GetGetMethod(), so fall back to looking
 				// up the compiler-generated "get_" name, prefixed for explicit implementations.
 				if (getMethod == null)
-					getMethod = propertyInfo.DeclaringType.GetMethod(className + "get_" + propertyName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+					getMethod = propertyInfo.DeclaringType.GetMethod(interfacePrefix + "get_" + propertyName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			}
 			if (propertyInfo.CanWrite)
 			{
 				setMethod = propertyInfo.GetSetMethod();
 				if (setMethod == null)
-					setMethod = propertyInfo.DeclaringType.GetMethod(className + "set_" + propertyName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+					setMethod = propertyInfo.DeclaringType.GetMethod(interfacePrefix + "set_" + propertyName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			}
 
 			// Interface members have no visibility sections in Pascal, so the section is only
@@ -198,21 +198,21 @@ namespace EvviNix
 			string eventName = MemberName(eventInfo.Name);
 			MethodInfo addMethod = null;
 			MethodInfo removeMethod = null;
-			string className = eventInfo.Name;
+			string interfacePrefix = eventInfo.Name;
 			
-			int lastDotPos = className.LastIndexOf('.');
+			int lastDotPos = interfacePrefix.LastIndexOf('.');
 			if (lastDotPos >= 0)
-				className = className.Remove(lastDotPos + 1, className.Length - lastDotPos - 1);
+				interfacePrefix = interfacePrefix.Remove(lastDotPos + 1, interfacePrefix.Length - lastDotPos - 1);
 			else
-				className = "";
+				interfacePrefix = "";
 			
 			addMethod = eventInfo.GetAddMethod();
 			if (addMethod == null)
-				addMethod = eventInfo.DeclaringType.GetMethod(className + "add_" + eventName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+				addMethod = eventInfo.DeclaringType.GetMethod(interfacePrefix + "add_" + eventName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			
 			removeMethod = eventInfo.GetRemoveMethod();
 			if (removeMethod == null)
-				removeMethod = eventInfo.DeclaringType.GetMethod(className + "remove_" + eventName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+				removeMethod = eventInfo.DeclaringType.GetMethod(interfacePrefix + "remove_" + eventName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			
 			if (!eventInfo.DeclaringType.IsInterface)
 			{
