@@ -462,12 +462,12 @@ namespace EvviNix
 		
 		protected override string ConvertType(Type type)
 		{
-			bool individualArray = false;
+			bool isArray = false;
 			// remove array types
 			while (type.IsArray)
 			{
 				type = type.GetElementType();
-				individualArray = true;
+				isArray = true;
 			}
 			// Strips pointer and by-ref markers; by-ref is expressed separately with var/out.
 			string typeName = type.Name.Replace("*", "").Replace("&", "");
@@ -504,7 +504,7 @@ namespace EvviNix
 					break;
 			}
 			typeName = CheckIdentifier(typeName);
-			if (individualArray)
+			if (isArray)
 				// mark array type in the generated file
 				typeName = "_array_of_" + typeName;
 			return typeName;
