@@ -294,10 +294,9 @@ namespace EvviNix
 		{
 			if (!IsClassifierHandled(classifier) || (!classifier.IsClass && !classifier.IsInterface))
 				return false;
-			string classifierName = classifier.Name;
 			EmitTypeKeyword();
 			output.Append("  ");
-			output.Append(CheckIdentifier(classifierName));
+			output.Append(CheckIdentifier(classifier.Name));
 			output.Append(" = ");
 			if (classifier.IsClass)
 			{
@@ -584,8 +583,7 @@ namespace EvviNix
 				string typeName;
 				try
 				{
-					Type t = parameters[i].ParameterType;
-					typeName = ConvertType(t);
+					typeName = ConvertType(parameters[i].ParameterType);
 				}
 				catch (Exception e)
 				{
